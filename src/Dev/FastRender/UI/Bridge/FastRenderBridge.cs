@@ -113,6 +113,7 @@ namespace RhinoImageLab.UI.Bridge
                 }
 
                 Environment.SetEnvironmentVariable("CUSTOM_BACKEND_API_KEY", key.Trim(), EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("CUSTOM_BACKEND_API_KEY", key.Trim(), EnvironmentVariableTarget.Process);
                 return JsonResponse(true, new { saved = true });
             }
             catch (Exception ex)
