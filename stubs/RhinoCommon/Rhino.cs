@@ -100,10 +100,6 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly List<Layer> _layers = new List<Layer>();
 
-        public int Count => _layers.Count;
-
-        public Layer this[int index] => _layers[index];
-
         /// <returns>The new layer's index.</returns>
         public int Add(Layer layer)
         {
