@@ -336,20 +336,20 @@ namespace RhinoImageLab.UI.Bridge
             int baseW = client.Width;
             int baseH = client.Height;
 
-            int ar16 = 16, ar9 = 9;
+            int ratioWidth = 16, ratioHeight = 9;
             if (!string.IsNullOrWhiteSpace(aspectRatio))
             {
                 var parts = aspectRatio.Split(':');
                 if (parts.Length == 2 && int.TryParse(parts[0], out var rn) && int.TryParse(parts[1], out var rd) && rn > 0 && rd > 0)
                 {
-                    ar16 = rn;
-                    ar9 = rd;
+                    ratioWidth = rn;
+                    ratioHeight = rd;
                 }
             }
-            double target = (double)ar16 / ar9;
-            bool keepWidth = (baseH > 0 ? (double)baseW / baseH : target) > target;
+            double target = (double)ratioWidth / ratioHeight;
+            bool keepHeight = (baseH > 0 ? (double)baseW / baseH : target) > target;
             int targetW, targetH;
-            if (keepWidth)
+            if (keepHeight)
             {
                 targetH = baseH;
                 targetW = (int)(targetH * target);
