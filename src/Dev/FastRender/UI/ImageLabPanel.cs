@@ -63,12 +63,10 @@ namespace RhinoImageLab.UI
                         resultJson = _bridge.Ping();
                         break;
                     case "captureview":
-                        var aspectRatio = query["aspectRatio"] ?? "16:9";
-                        resultJson = _bridge.CaptureView(aspectRatio);
+                        resultJson = _bridge.CaptureView(query["aspectRatio"] ?? "16:9");
                         break;
                     case "capturethreechannels":
-                        var aspectRatio3 = query["aspectRatio"] ?? "16:9";
-                        resultJson = _bridge.CaptureThreeChannels(aspectRatio3);
+                        resultJson = _bridge.CaptureThreeChannels(query["aspectRatio"] ?? "16:9");
                         break;
                     case "savelicensekey":
                         var key = query["key"] ?? string.Empty;
@@ -182,8 +180,7 @@ namespace RhinoImageLab.UI
                 stream.CopyTo(fs);
             }
 
-            var indexPath = Path.Combine(dest, "index.html");
-            return indexPath;
+            return Path.Combine(dest, "index.html");
         }
 
         protected override void Dispose(bool disposing)

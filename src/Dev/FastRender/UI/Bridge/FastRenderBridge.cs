@@ -306,7 +306,7 @@ namespace RhinoImageLab.UI.Bridge
                 // Check for too many layers
                 if (visibleNonEmptyLayers.Count > 8)
                 {
-                    warnings.Add($"You have {visibleNonEmptyLayers.Count} layers. Consider reducing to {8} or fewer for better results.");
+                    warnings.Add($"You have {visibleNonEmptyLayers.Count} layers. Consider reducing to 8 or fewer for better results.");
                 }
                 
                 // Check for similar colors
